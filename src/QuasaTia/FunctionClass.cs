@@ -1,0 +1,261 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Configuration;
+using System.Net.Mail;
+using System.Threading;
+
+namespace QuasaTia
+{
+    class FunctionClass
+    {
+        SqlConnection SQLCon;
+        SqlCommand SQLCmd;
+        SqlDataAdapter SQLDa;
+
+        DataTable dtMain, dtTemp;
+
+        public FunctionClass()
+        {
+            dtMain = new DataTable();
+            dtTemp = new DataTable();
+        }
+
+        public void OpenConnection()
+        {
+            try
+            {
+                if (SQLCon == null)
+                    SQLCon = new SqlConnection(ConfigurationManager.ConnectionStrings["SQlConnectionString"].ConnectionString);
+
+                if (SQLCon.State == ConnectionState.Open) return;
+                SQLCon.Open();
+            }
+            catch (SqlException sqlEx)
+            {
+                throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+            }
+            catch (Exception ex)
+            {
+                throw (new Exception("Application Error: " + ex.Message, ex));
+            }
+        }
+
+        public void CloseConnection()
+        {
+            try
+            {
+                if (SQLCon == null) return;
+                if (SQLCon.State == ConnectionState.Closed) return;
+                SQLCon.Close();
+            }
+            catch (SqlException sqlEx)
+            {
+                throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+            }
+            catch (Exception ex)
+            {
+                throw (new Exception("Application Error: " + ex.Message, ex));
+            }
+        }
+
+        public DataTable GetData(string sSQLCommand)
+        {
+            try
+            {
+                dtTemp = new DataTable();
+                OpenConnection();
+                SQLDa = new SqlDataAdapter(sSQLCommand, SQLCon);
+                SQLDa.Fill(dtTemp);
+            }
+            catch (SqlException sqlEx)
+            {
+                throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+            }
+            catch (Exception ex)
+            {
+                throw (new Exception("Application Error: " + ex.Message, ex));
+            }
+            finally
+            {
+                SQLDa.Dispose();
+                CloseConnection();
+            }
+            return dtTemp;
+        }
+
+        public int ExecuteCommand(string sSQlCommand)
+        {
+            bool success = false;
+            int iResult = -1;
+            Random random = new Random();
+            while (!success)
+            {
+                try
+                {
+                    OpenConnection();
+                    SQLCmd = new SqlCommand(sSQlCommand, SQLCon);
+                    iResult = SQLCmd.ExecuteNonQuery();
+                    success = true;
+                }
+                catch (SqlException sqlEx)
+                {
+                    if (sqlEx.Number == 1205)
+                        Thread.Sleep(random.Next(2000, 5000));
+                    else
+                        throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+                }
+                catch (Exception ex)
+                {
+                    throw (new Exception("Application Error: " + ex.Message, ex));
+                }
+                finally
+                {
+                    SQLCmd.Dispose();
+                    CloseConnection();
+                }
+
+            }
+            return iResult;
+        }
+
+        public int ExecuteScalar(string sSQlCommand)
+        {
+
+            bool success = false;
+            Int32 iResult = -1;
+            Random random = new Random();
+            while (!success)
+            {
+                try
+                {
+                    OpenConnection();
+                    SQLCmd = new SqlCommand(sSQlCommand, SQLCon);
+                    iResult = Convert.ToInt32(SQLCmd.ExecuteScalar());
+                    success = true;
+                }
+                catch (SqlException sqlEx)
+                {
+                    if (sqlEx.Number == 1205)
+                        Thread.Sleep(random.Next(2000, 5000));
+                    else
+                        throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+                }
+                catch (Exception ex)
+                {
+                    throw (new Exception("Application Error: " + ex.Message, ex));
+                }
+                finally
+                {
+                    SQLCmd.Dispose();
+                    CloseConnection();
+                }
+
+            }
+            return iResult;
+        }
+
+
+
+        public string ExecuteScalarString(string sSQlCommand)
+        {
+
+            bool success = false;
+            String sResult = null;
+            Random random = new Random();
+            while (!success)
+            {
+                try
+                {
+                    OpenConnection();
+                    SQLCmd = new SqlCommand(sSQlCommand, SQLCon);
+                    sResult = Convert.ToString(SQLCmd.ExecuteScalar());
+                    success = true;
+                }
+                catch (SqlException sqlEx)
+                {
+                    if (sqlEx.Number == 1205)
+                        Thread.Sleep(random.Next(2000, 5000));
+                    else
+                        throw new Exception("Database Error: " + sqlEx.Message, sqlEx);
+                }
+                catch (Exception ex)
+                {
+                    throw (new Exception("Application Error: " + ex.Message, ex));
+                }
+                finally
+                {
+                    SQLCmd.Dispose();
+                    CloseConnection();
+                }
+
+            }
+            return sResult;
+        }
+
+        public int StringToInt(string sValue)
+        {
+            sValue = sValue.Trim();
+
+            char caVal;
+
+            if (string.IsNullOrEmpty(sValue)) return 0;
+
+            foreach (char caTemp in sValue)
+            {
+                caVal = caTemp;
+                if ((caVal < '0' || caVal > '9') && caVal != '.' && caVal != '-')
+                    return 0;
+
+            }
+
+            return Convert.ToInt32(sValue);
+        }
+
+
+        public string SendMail(string emailTo, string emailFrom, string subject, string content, string emailServer, string userName, string password, string smtpPort, bool enableSsl)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(emailServer))
+                {
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                    MailMessage msg = new MailMessage();
+
+                    msg.To.Add(emailTo);
+                    msg.From = new MailAddress(emailFrom);
+                    msg.Subject = subject;
+                    msg.Body = content;
+                    msg.IsBodyHtml = true;
+
+                    SmtpClient client = new SmtpClient();
+                    client.Host = emailServer;
+
+                    client.Credentials = new System.Net.NetworkCredential(userName, password);
+
+                    if (enableSsl)
+                        client.EnableSsl = true;
+
+                    if (smtpPort.Trim() == "")
+                        client.Port = 587;
+                    else
+                    {
+                        int port;
+                        if (int.TryParse(smtpPort.Trim(), out port) && port > 0)
+                            client.Port = port;
+                    }
+
+                    client.Send(msg);
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+            return "E-Mail has been sent successfully.";
+        }
+
+    }
+}
