@@ -84,7 +84,7 @@ namespace QuasaTia
             return dtTemp;
         }
 
-        public int ExecuteCommand(string sSQlCommand)
+        public int ExecuteCommand(string sSQlCommand, params SqlParameter[] sqlParams)
         {
             bool success = false;
             int iResult = -1;
@@ -95,6 +95,7 @@ namespace QuasaTia
                 {
                     OpenConnection();
                     SQLCmd = new SqlCommand(sSQlCommand, SQLCon);
+                    SQLCmd.Parameters.AddRange(sqlParams);
                     iResult = SQLCmd.ExecuteNonQuery();
                     success = true;
                 }
@@ -111,6 +112,7 @@ namespace QuasaTia
                 }
                 finally
                 {
+                    SQLCmd.Parameters.Clear();
                     SQLCmd.Dispose();
                     CloseConnection();
                 }

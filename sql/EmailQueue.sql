@@ -1,0 +1,10 @@
+CREATE TABLE EmailQueue
+(
+    EmailId INT NOT NULL PRIMARY KEY,
+    EmailTo NVARCHAR(500),
+    EmailFrom NVARCHAR(500),
+    Subject NVARCHAR(500),
+    Content NVARCHAR(4000),
+    IsSent BIT NOT NULL DEFAULT 0,
+    Status NVARCHAR(4000) NULL
+);
