@@ -78,7 +78,7 @@ namespace QuasaTia
             }
             finally
             {
-                SQLDa.Dispose();
+                if (SQLDa != null) SQLDa.Dispose();
                 CloseConnection();
             }
             return dtTemp;
