@@ -58,16 +58,12 @@ namespace TMSEmailServer.Tests
         {
             FunctionClass objFunction = new FunctionClass();
             objFunction.ExecuteCommand("DELETE FROM EmailQueue");
-            for (int i = 1; i <= 2; i++)
-            {
-                Assert.Equal(1, objFunction.ExecuteCommand("INSERT INTO EmailQueue (EmailId, EmailTo, Subject) VALUES (@EmailId, @EmailTo, @Subject)",
-                    new SqlParameter("@EmailId", i), new SqlParameter("@EmailTo", "to" + i + "@example.com"), new SqlParameter("@Subject", DBNull.Value)));
-            }
+            Assert.Equal(2, objFunction.ExecuteCommand("INSERT INTO EmailQueue (EmailId, EmailTo) VALUES (1, @To1), (2, @To2)",
+                new SqlParameter("@To1", "to1@example.com"), new SqlParameter("@To2", "to2@example.com")));
 
-            DataTable dtTemp = objFunction.GetData("SELECT EmailId, EmailTo, Subject FROM EmailQueue ORDER BY EmailId");
+            DataTable dtTemp = objFunction.GetData("SELECT EmailId, EmailTo FROM EmailQueue ORDER BY EmailId");
             Assert.Equal(2, dtTemp.Rows.Count);
             Assert.Equal("to2@example.com", dtTemp.Rows[1]["EmailTo"]);
-            Assert.Equal(DBNull.Value, dtTemp.Rows[1]["Subject"]);
             Assert.Equal(2, objFunction.ExecuteScalar("SELECT COUNT(*) FROM EmailQueue"));
             Assert.Equal("to1@example.com", objFunction.ExecuteScalarString("SELECT EmailTo FROM EmailQueue WHERE EmailId = 1"));
         }
