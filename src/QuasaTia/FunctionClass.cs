@@ -133,7 +133,8 @@ namespace QuasaTia
                 {
                     OpenConnection();
                     SQLCmd = new SqlCommand(sSQlCommand, SQLCon);
-                    iResult = Convert.ToInt32(SQLCmd.ExecuteScalar());
+                    object oResult = SQLCmd.ExecuteScalar();
+                    iResult = oResult == DBNull.Value ? 0 : Convert.ToInt32(oResult);
                     success = true;
                 }
                 catch (SqlException sqlEx)
@@ -211,7 +212,9 @@ namespace QuasaTia
 
             }
 
-            return Convert.ToInt32(sValue);
+            int iResult;
+            int.TryParse(sValue, out iResult);
+            return iResult;
         }
 
 
@@ -221,7 +224,7 @@ namespace QuasaTia
             {
                 if (!string.IsNullOrEmpty(emailServer))
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
                     MailMessage msg = new MailMessage();
 
                     msg.To.Add(emailTo);

@@ -29,6 +29,7 @@ namespace TMSEmailServer.Tests
                 Assert.Equal("to@example.com", smtp.ReceivedEmail[0].ToAddresses[0].Address);
                 Assert.Equal("Hello", smtp.ReceivedEmail[0].Subject);
                 Assert.Contains("<b>Body</b>", smtp.ReceivedEmail[0].MessageParts[0].BodyData);
+                Assert.Equal(System.Net.SecurityProtocolType.SystemDefault, System.Net.ServicePointManager.SecurityProtocol);
             }
         }
 
@@ -51,6 +52,7 @@ namespace TMSEmailServer.Tests
             Assert.Equal(42, objFunction.StringToInt(" 42 "));
             Assert.Equal(0, objFunction.StringToInt("  "));
             Assert.Equal(0, objFunction.StringToInt("4a"));
+            Assert.Equal(0, objFunction.StringToInt("1.5"));
         }
 
         [Fact]
@@ -65,6 +67,7 @@ namespace TMSEmailServer.Tests
             Assert.Equal(2, dtTemp.Rows.Count);
             Assert.Equal("to2@example.com", dtTemp.Rows[1]["EmailTo"]);
             Assert.Equal(2, objFunction.ExecuteScalar("SELECT COUNT(*) FROM EmailQueue"));
+            Assert.Equal(0, objFunction.ExecuteScalar("SELECT MAX(EmailId) FROM EmailQueue WHERE EmailId = 0"));
             Assert.Equal("to1@example.com", objFunction.ExecuteScalarString("SELECT EmailTo FROM EmailQueue WHERE EmailId = 1"));
         }
 
