@@ -112,8 +112,8 @@ namespace QuasaTia
                 }
                 finally
                 {
-                    SQLCmd.Parameters.Clear();
-                    SQLCmd.Dispose();
+                    if (SQLCmd != null) SQLCmd.Parameters.Clear();
+                    if (SQLCmd != null) SQLCmd.Dispose();
                     CloseConnection();
                 }
 
@@ -150,7 +150,7 @@ namespace QuasaTia
                 }
                 finally
                 {
-                    SQLCmd.Dispose();
+                    if (SQLCmd != null) SQLCmd.Dispose();
                     CloseConnection();
                 }
 
@@ -188,7 +188,7 @@ namespace QuasaTia
                 }
                 finally
                 {
-                    SQLCmd.Dispose();
+                    if (SQLCmd != null) SQLCmd.Dispose();
                     CloseConnection();
                 }
 
@@ -225,7 +225,7 @@ namespace QuasaTia
                 if (!string.IsNullOrEmpty(emailServer))
                 {
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
-                    MailMessage msg = new MailMessage();
+                    using MailMessage msg = new MailMessage();
 
                     msg.To.Add(emailTo);
                     msg.From = new MailAddress(emailFrom);
@@ -233,7 +233,7 @@ namespace QuasaTia
                     msg.Body = content;
                     msg.IsBodyHtml = true;
 
-                    SmtpClient client = new SmtpClient();
+                    using SmtpClient client = new SmtpClient();
                     client.Host = emailServer;
 
                     client.Credentials = new System.Net.NetworkCredential(userName, password);
