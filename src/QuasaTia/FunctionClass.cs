@@ -112,8 +112,11 @@ namespace QuasaTia
                 }
                 finally
                 {
-                    if (SQLCmd != null) SQLCmd.Parameters.Clear();
-                    if (SQLCmd != null) SQLCmd.Dispose();
+                    if (SQLCmd != null)
+                    {
+                        SQLCmd.Parameters.Clear();
+                        SQLCmd.Dispose();
+                    }
                     CloseConnection();
                 }
 
