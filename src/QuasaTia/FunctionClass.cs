@@ -203,13 +203,10 @@ namespace QuasaTia
         {
             sValue = sValue.Trim();
 
-            char caVal;
-
             if (string.IsNullOrEmpty(sValue)) return 0;
 
-            foreach (char caTemp in sValue)
+            foreach (char caVal in sValue)
             {
-                caVal = caTemp;
                 if ((caVal < '0' || caVal > '9') && caVal != '.' && caVal != '-')
                     return 0;
 
